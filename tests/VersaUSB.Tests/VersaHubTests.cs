@@ -61,10 +61,12 @@ namespace VersaUSB.Tests
         }
 
         /// <summary>
-        /// Collects the module's reply until it is as long as the one expected.
+        /// Collects the module's reply until it is as long as the echo of the command, with the
+        /// line end that LaserDevice adds, and checks that it is that echo.
         /// </summary>
-        static string ReadReply(VersaHub hub, int moduleId, string expected)
+        static void AssertEcho(VersaHub hub, int moduleId, string command)
         {
+            string expected = command + Environment.NewLine;
             string reply = string.Empty;
             WaitFor(() =>
             {
@@ -75,7 +77,7 @@ namespace VersaUSB.Tests
                 }
                 return reply.Length >= expected.Length;
             });
-            return reply;
+            Assert.Equal(expected, reply);
         }
 
         [Fact]
@@ -101,11 +103,11 @@ namespace VersaUSB.Tests
 
             hub.VersaSend(0, "PING");
             hub.VersaSend(1, "PONG");
-            Assert.Equal("PING" + Environment.NewLine, ReadReply(hub, 0, "PING" + Environment.NewLine));
-            Assert.Equal("PONG" + Environment.NewLine, ReadReply(hub, 1, "PONG" + Environment.NewLine));
+            AssertEcho(hub, 0, "PING");
+            AssertEcho(hub, 1, "PONG");
             // Longer than one 64-byte read: every part must be acknowledged once.
             hub.VersaSend(1, longCommand);
-            Assert.Equal(longCommand + Environment.NewLine, ReadReply(hub, 1, longCommand + Environment.NewLine));
+            AssertEcho(hub, 1, longCommand);
 
             Assert.Equal("EMPTY", hub.VersaGetReply(0));
             Assert.Equal("ERROR", hub.VersaGetReply(7));
@@ -130,7 +132,7 @@ namespace VersaUSB.Tests
             Assert.Equal(3, hub.VersaCount);
 
             hub.VersaSend(0, "back");
-            Assert.Equal("back" + Environment.NewLine, ReadReply(hub, 0, "back" + Environment.NewLine));
+            AssertEcho(hub, 0, "back");
         }
 
         [Fact]
