@@ -183,6 +183,7 @@ namespace VersaUSB
                     device.Device.Close();
                 }
             }
+            UsbDevice.UsbErrorEvent -= usbErrorHandler;
         }
         /// <summary>
         /// Handles any USB errors.
@@ -281,7 +282,7 @@ namespace VersaUSB
         /// </summary>
         /// <param name="request">Request code</param>
         /// <param name="buffer">Byte buffer to transmit across usb</param>
-        /// <returns>Length of data sent on success, -1 if the device is not open</returns>
+        /// <returns>Length of data sent on success, -1 if the device is not open or the transfer fails</returns>
         public int VendorRequestOut(int request, ref byte[] buffer)
         {
             if (device == null)
@@ -352,7 +353,11 @@ namespace VersaUSB
 
 
             bool retCode = device.Device.ControlTransfer(ref pkt, buffer, buffer.Length, out bytes_sent);
-            // The success flag is ignored; failure and zero bytes are both reported as 0.
+            // A failed transfer is reported as -1, as when the device is not open.
+            if (!retCode)
+            {
+                return -1;
+            }
             if (bytes_sent > 0)
             {
                 return bytes_sent;
@@ -400,6 +405,7 @@ namespace VersaUSB
             byte[] rx = new byte[1];
             byte[] zByte = {0x00};
             string replyString;
+            int written;
 
             while(readWriting)
             {
@@ -461,13 +467,23 @@ namespace VersaUSB
                             
                                 break;
                             case (byte)USB_SUBSYSTEM_STATES.SEND_ACK:
-                                VendorRequestOut(0xA3, ref zByte);
+                                // An unacknowledged reply would stay pending and be read twice.
+                                if (VendorRequestOut(0xA3, ref zByte) < 0)
+                                {
+                                    disconnect();
+                                    continue;
+                                }
                                 STATE = (byte)USB_SUBSYSTEM_STATES.CHECK_READY;
                                 break;
                             case (byte)USB_SUBSYSTEM_STATES.READ_DEVICE:
-                                // Zero bytes from a failed read gives an empty array, so the ACK
-                                // is still sent; any exception stops the loop.
+                                // A failed read gives null and is treated as the device going
+                                // away, so nothing is acknowledged.
                                 RXBytes = VendorRequestIn(0xA1, READ_SIZE);
+                                if (RXBytes == null)
+                                {
+                                    disconnect();
+                                    continue;
+                                }
 
                                 NumRXBytes = RXBytes.Length;
                                 //lock the queue
@@ -492,7 +508,14 @@ namespace VersaUSB
                                     // bytes between draining and writing. sendNow is cleared
                                     // before this point, so text queued after that clear waits for
                                     // a later sendString call.
-                                    writeString(replyString);
+                                    written = writeString(replyString);
+                                }
+                                // A command the device did not take is not lost silently: the
+                                // module disconnects, outside outQLock.
+                                if (written < 0)
+                                {
+                                    disconnect();
+                                    continue;
                                 }
                             
                                 STATE = (byte)USB_SUBSYSTEM_STATES.CHECK_READY;
@@ -507,9 +530,8 @@ namespace VersaUSB
                     }
                     catch
                     {
-                        // Any exception ends polling without calling disconnect, so the hub keeps
-                        // the slot until a rescan.
-                        readWriting = false;
+                        // Any exception ends polling and disconnects, so the hub drops the module.
+                        disconnect();
                         continue;
                     }
                 }

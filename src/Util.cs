@@ -302,7 +302,8 @@ namespace VersaUSB
                     retval = new TimeSpan(0, 0, (int)time);
                     break;
                 case "IPAddress":
-                    // Turn into forward order
+                    // Turn into forward order, in a copy so the caller's buffer is left as it was
+                    bytes = (byte[])bytes.Clone();
                     Array.Reverse(bytes);
                     retval = new IPAddress(bytes);
                     break;

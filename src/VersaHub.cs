@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using LibUsbDotNet;
 using LibUsbDotNet.Main;
 using LibUsbDotNet.DeviceNotify;
@@ -123,6 +124,7 @@ namespace VersaUSB
         /// </summary>
         /// <param name="moduleId"> The Virtual ID of the module that will receive the message, eg, the local ID</param>
         /// <param name="StringToSend">The string to send to the laser module</param>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void VersaSend(int moduleId, string StringToSend)
         {
             // moduleId indexes PathTable directly, so it must lie between 0 and 127 or the lookup
@@ -139,6 +141,7 @@ namespace VersaUSB
             }
         }
         
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public string VersaGetReply(int moduleId)
         {
             string reply;
@@ -272,6 +275,7 @@ namespace VersaUSB
             return -1;
         }
 /* This method mirrors the USBlib usage "Work with devices Method*/
+        [MethodImpl(MethodImplOptions.Synchronized)]
         protected internal void loadDevices()
         {
             // Order matters: paths are recorded in PathTable first so the new modules created in
@@ -382,8 +386,11 @@ namespace VersaUSB
 
         /// <summary>
         /// Called from a module's own worker when its link fails. It matches by path, frees only
-        /// the first matching slot, and raises the disconnect event on that worker thread.
+        /// the first matching slot, and raises the disconnect event on that worker thread. It holds
+        /// the hub's lock, as a rescan, VersaSend and VersaGetReply do, so none of them sees a slot
+        /// emptied between its check and its use.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         protected internal void removeDevice(LibUsbRegistry DEVICE)
         {
             for (int i = 0; i < 128; i++)
