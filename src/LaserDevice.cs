@@ -273,8 +273,7 @@ namespace VersaUSB
         {
             str += Util.NewLine;
             byte[] buffer = System.Text.Encoding.Default.GetBytes(str);
-            // 0xA0 is VRParams.Set_Command.
-            return VendorRequestOut(0xA0, ref buffer);
+            return VendorRequestOut((int)VRParams.Set_Command, ref buffer);
         }
 
         /// <summary>
@@ -430,7 +429,7 @@ namespace VersaUSB
                             case (byte)USB_SUBSYSTEM_STATES.CHECK_READY:
                                 // An empty or null answer here is treated as the device going
                                 // away.
-                                rx = VendorRequestIn((byte)0xA2, 1);
+                                rx = VendorRequestIn((int)VRParams.Get_ResponsePending, 1);
                                 if (rx != null)
                                 {
                                     if (rx.Length > 0)
@@ -468,7 +467,7 @@ namespace VersaUSB
                                 break;
                             case (byte)USB_SUBSYSTEM_STATES.SEND_ACK:
                                 // An unacknowledged reply would stay pending and be read twice.
-                                if (VendorRequestOut(0xA3, ref zByte) < 0)
+                                if (VendorRequestOut((int)VRParams.Set_ResponseReceived, ref zByte) < 0)
                                 {
                                     disconnect();
                                     continue;
@@ -478,7 +477,7 @@ namespace VersaUSB
                             case (byte)USB_SUBSYSTEM_STATES.READ_DEVICE:
                                 // A failed read gives null and is treated as the device going
                                 // away, so nothing is acknowledged.
-                                RXBytes = VendorRequestIn(0xA1, READ_SIZE);
+                                RXBytes = VendorRequestIn((int)VRParams.Get_Response, READ_SIZE);
                                 if (RXBytes == null)
                                 {
                                     disconnect();
@@ -574,8 +573,8 @@ namespace VersaUSB
             #region User Implementation of Events
         private void USB_DataReceived(object sender, DataReceivedEventArgs e)
         {
-            // 0xA1 is VRParams.Get_Response; the decoded text is not used further.
-            if (e.VR == 0xA1)
+            // The decoded text is not used further.
+            if (e.VR == (byte)VRParams.Get_Response)
             {
                 if (e.data.Length > 0)
                 {
