@@ -94,15 +94,13 @@ namespace VersaUSB
         public void sendString(string myString)
         {
             TXString = myString;
-            char txChar;
             lock (outQLock)
             {
                 // Each char is cut to its low 8 bits. Nothing is sent here; the worker sends once
                 // the device reports no pending reply.
                 foreach (char c in TXString)
                 {
-                    txChar = c;
-                    outQ.Enqueue((byte)txChar);
+                    outQ.Enqueue((byte)c);
                 }
             }
             sendNow = 1;
@@ -562,8 +560,6 @@ namespace VersaUSB
         /// 
         private void OnDataReceived(DataReceivedEventArgs e)
         {
-            DateTime timeLog = DateTime.Now;
-
             EventHandler<DataReceivedEventArgs> handle = DataReceived;
             if (handle != null)
                 handle(this, e);

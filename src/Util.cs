@@ -370,7 +370,6 @@ namespace VersaUSB
                     retval = BitConverter.GetBytes((Boolean)value);
                     break;
                 case "DateTime":
-                    DateTime temp = (DateTime)value;
                     retval = BitConverter.GetBytes(TimeToUnix((DateTime)value));
                     break;
                 case "TimeSpan":

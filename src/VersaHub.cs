@@ -144,7 +144,6 @@ namespace VersaUSB
         [MethodImpl(MethodImplOptions.Synchronized)]
         public string VersaGetReply(int moduleId)
         {
-            string reply;
             int idx = getModuleIndexFromModuleId(moduleId);
             // "ERROR" is returned when the ID is unknown or the module is gone; an empty but live
             // module returns "EMPTY" from LaserDevice.
@@ -154,8 +153,7 @@ namespace VersaUSB
             {
                 if (Modules[idx] != null)
                 {
-                    reply = Modules[idx].getReply();
-                    return reply;
+                    return Modules[idx].getReply();
                 }
                 else return "ERROR";
             }
