@@ -23,7 +23,7 @@ namespace VersaUSB
         private volatile string TXString;
         const int READ_SIZE = 64;
         private bool _Status = false;
-        private VersaHub MyAppWin;
+        private VersaHub ParentHub;
         #endregion
         #region Public Data Members
         public string Path;
@@ -75,7 +75,7 @@ namespace VersaUSB
                 return;
             }
             this.device=USBDEVICE;
-            this.MyAppWin = Parent;
+            this.ParentHub = Parent;
             //Hold on to the unique Path of this device
             Path = USBDEVICE.SymbolicName;
             
@@ -137,7 +137,7 @@ namespace VersaUSB
         private void disconnect()
         {
             close_USB();    //Let's just close it down
-            MyAppWin.removeDevice(this.device); //This will do it bottom up to properly close it.
+            ParentHub.removeDevice(this.device); //This will do it bottom up to properly close it.
         }
 
         #region USB_Control_Methods

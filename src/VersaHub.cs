@@ -59,7 +59,7 @@ namespace VersaUSB
         //Set based on the maximum number of Versa nodes
         private string[] DevicePaths = new string[128];
 
-        //P/ath Table is arbitrarily sized, and needs to hold more
+        //Path Table is arbitrarily sized, and needs to hold more
         //paths than could ever happen realistically, ie, more ids than
         //versa-nodes.
         private string[] PathTable = new string[128];
